@@ -284,7 +284,7 @@ namespace Drabeto.Exchange
 
 
         [return: MarshalAs(UnmanagedType.U1)]
-        unsafe bool enumNextInboxChange(EnumHandle enumHandle, out ItemChange ic)
+        public unsafe bool enumNextInboxChange(EnumHandle enumHandle, out ItemChange ic)
         {
             ic = null;
 
