@@ -4,7 +4,7 @@ using System;
 using Drabeto.Exchange;
 using Microsoft.Exchange.WebServices.Data;
 
-if (args.Length < 4 || (args[3] != "list" && args.Length < 5))
+if (args.Length < 4 || !(args[3] == "list" || (args.Length > 4 && (args[3] == "get" || args[3] == "delete"))))
 {
     Console.Error.WriteLine("Usage: <mailbox> <user> <password> list [sync state] | get <id> | delete <id> [hard]");
     return 2;
