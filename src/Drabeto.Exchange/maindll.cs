@@ -97,9 +97,9 @@ namespace Drabeto.Exchange
             }
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool s)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (s)
+            if (disposing)
                 clearEnum();
         }
 
@@ -115,7 +115,7 @@ namespace Drabeto.Exchange
         bool m_traceOn;
         unsafe delegate*<void*, string, void> m_ewsTrace;
 
-        void gp()
+        void ClearClient()
         {
             m_opened = false;
             m_service = null;
@@ -135,7 +135,7 @@ namespace Drabeto.Exchange
 
         EnumHandle m_enumHandle;
 
-        static bool ModuleInstalled;
+        static bool SSLFilterInstalled;
 
         void SetLastError(string LastError)
         {
@@ -366,10 +366,10 @@ namespace Drabeto.Exchange
 
         static void InstallSSLFilter()
         {
-            if (!ModuleInstalled)
+            if (!SSLFilterInstalled)
             {
                 ServicePointManager.ServerCertificateValidationCallback = SSLCallBack;
-                ModuleInstalled = true;
+                SSLFilterInstalled = true;
             }
         }
 
@@ -423,10 +423,10 @@ namespace Drabeto.Exchange
             return hResult; 
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool s)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (s)
-                gp();
+            if (disposing)
+                ClearClient();
         }
 
         public void Dispose()
