@@ -59,8 +59,7 @@ namespace Drabeto.Exchange
 
         public Int32 GetSyncStateCount()
         {
-            Int32 c = this.syncStateCount;
-            return (c == -1 ? 0 : c);
+            return (syncStateCount == -1 ? 0 : syncStateCount);
         }
 
 
@@ -177,11 +176,10 @@ namespace Drabeto.Exchange
 
             if (!m_opened)
             {
-                string e = "The Inbox is not open.";
-                m_LastError = e;
+                m_LastError = "The Inbox is not open.";
                 if (m_traceOn)
                 {
-                    if (!string.IsNullOrEmpty(e))
+                    if (!string.IsNullOrEmpty(m_LastError))
                         Console.WriteLine(m_LastError);
                 }
                 return 6;
@@ -224,11 +222,10 @@ namespace Drabeto.Exchange
 
             if (!m_opened)
             {
-                string e = "The Inbox is not open.";
-                m_LastError = e;
+                m_LastError = "The Inbox is not open.";
                 if (m_traceOn)
                 {
-                    if (!string.IsNullOrEmpty(e))
+                    if (!string.IsNullOrEmpty(m_LastError))
                         Console.WriteLine(m_LastError);
                 }
                 return 6;
@@ -266,11 +263,10 @@ namespace Drabeto.Exchange
 
             if ((!m_opened))
             {
-                string e = "The Inbox is not open.";
-                m_LastError = e;
+                m_LastError = "The Inbox is not open.";
                 if (m_traceOn)
                 {
-                    if (!string.IsNullOrEmpty(e))
+                    if (!string.IsNullOrEmpty(m_LastError))
                         Console.WriteLine(m_LastError);
                 }
                 return false;
@@ -299,8 +295,7 @@ namespace Drabeto.Exchange
 
             try
             {
-                Int32 i = enumHandle.syncIndex++;
-                ic = enumHandle.icc[i]; // Get the item changes
+                ic = enumHandle.icc[enumHandle.syncIndex++]; // Get the item changes
                 return true;
             }
             catch (Exception e)
@@ -319,8 +314,7 @@ namespace Drabeto.Exchange
 
             try
             {
-                SyncFolderItemsScope syncFolderItemsScope = SyncFolderItemsScope.NormalItems;
-                ChangeCollection<ItemChange> icc = m_service.SyncFolderItems(m_inboxId, m_idPropertySet, null, 100, syncFolderItemsScope,enumHandle.syncState);
+                ChangeCollection<ItemChange> icc = m_service.SyncFolderItems(m_inboxId, m_idPropertySet, null, 100, SyncFolderItemsScope.NormalItems, enumHandle.syncState);
                 enumHandle.icc = icc;
 
                 if (icc.Count > 0)
@@ -345,8 +339,7 @@ namespace Drabeto.Exchange
                 SetLastError("Failed to enumerate the Inbox: " + e.Message);
                 if (e.ErrorCode == ServiceError.ErrorInvalidSyncStateData)
                 {
-                    Int32 ITC = enumHandle.invalidTokenCount++;
-                    if (ITC == 0) // Only try once
+                    if (enumHandle.invalidTokenCount++ == 0) // Only try once
                     {
                         if (m_traceOn)
                             Trace("The Syncronization key is invalid, clear the key and retry once");
