@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Runtime.InteropServices;
 
 using System.Net;
 using System.Net.Mime;
@@ -96,7 +95,7 @@ namespace Drabeto.Exchange
             }
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
                 clearEnum();
@@ -208,7 +207,7 @@ namespace Drabeto.Exchange
             return result;
         }
 
-        public int DeleteMailItem(string remoteId, [MarshalAs(UnmanagedType.U1)] bool permanentDelete)
+        public int DeleteMailItem(string remoteId, bool permanentDelete)
         {
             var result = 0;
 
@@ -251,7 +250,6 @@ namespace Drabeto.Exchange
             return result;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public bool CreateInboxEnum(EnumHandle enumHandle)
         {
             m_LastError = null; 
@@ -279,7 +277,6 @@ namespace Drabeto.Exchange
         }
 
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool enumNextInboxChange(EnumHandle enumHandle, out ItemChange ic)
         {
             ic = null;
@@ -305,7 +302,6 @@ namespace Drabeto.Exchange
             }
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         unsafe bool enumNextInboxChanges(EnumHandle enumHandle)
         {
             enumHandle.syncIndex = -1;
@@ -366,7 +362,6 @@ namespace Drabeto.Exchange
             }
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         static bool SSLCallBack(object sender,
                         X509Certificate certificate,
                         X509Chain chain,
@@ -416,7 +411,7 @@ namespace Drabeto.Exchange
             return hResult; 
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
                 ClearClient();
