@@ -160,7 +160,7 @@ namespace Drabeto.Exchange
             m_enumHandle.clearEnum();
         }
 
-        public unsafe int GetMailItem(string remoteId, out string msg)
+        public int GetMailItem(string remoteId, out string msg)
         {
             int result = 0;
 
@@ -277,7 +277,7 @@ namespace Drabeto.Exchange
         }
 
 
-        public unsafe bool enumNextInboxChange(EnumHandle enumHandle, out ItemChange ic)
+        public bool enumNextInboxChange(EnumHandle enumHandle, out ItemChange ic)
         {
             ic = null;
 
