@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 
 using System.Net;
 using System.Net.Mime;
@@ -95,7 +96,7 @@ namespace Drabeto.Exchange
             }
         }
 
-        protected virtual void Dispose(bool disposing)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (disposing)
                 clearEnum();
@@ -207,7 +208,7 @@ namespace Drabeto.Exchange
             return result;
         }
 
-        public int DeleteMailItem(string remoteId, bool permanentDelete)
+        public int DeleteMailItem(string remoteId, [MarshalAs(UnmanagedType.U1)] bool permanentDelete)
         {
             var result = 0;
 
@@ -250,6 +251,7 @@ namespace Drabeto.Exchange
             return result;
         }
 
+        [return: MarshalAs(UnmanagedType.U1)]
         public bool CreateInboxEnum(EnumHandle enumHandle)
         {
             m_LastError = null; 
@@ -277,6 +279,7 @@ namespace Drabeto.Exchange
         }
 
 
+        [return: MarshalAs(UnmanagedType.U1)]
         public bool enumNextInboxChange(EnumHandle enumHandle, out ItemChange ic)
         {
             ic = null;
@@ -302,6 +305,7 @@ namespace Drabeto.Exchange
             }
         }
 
+        [return: MarshalAs(UnmanagedType.U1)]
         unsafe bool enumNextInboxChanges(EnumHandle enumHandle)
         {
             enumHandle.syncIndex = -1;
@@ -362,6 +366,7 @@ namespace Drabeto.Exchange
             }
         }
 
+        [return: MarshalAs(UnmanagedType.U1)]
         static bool SSLCallBack(object sender,
                         X509Certificate certificate,
                         X509Chain chain,
@@ -411,7 +416,7 @@ namespace Drabeto.Exchange
             return hResult; 
         }
 
-        protected virtual void Dispose(bool disposing)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (disposing)
                 ClearClient();
