@@ -176,12 +176,7 @@ namespace Drabeto.Exchange
 
             if (!m_opened)
             {
-                m_LastError = "The Inbox is not open.";
-                if (m_traceOn)
-                {
-                    if (!string.IsNullOrEmpty(m_LastError))
-                        Console.WriteLine(m_LastError);
-                }
+                SetLastError("The Inbox is not open.");
                 return 6;
             }
 
@@ -222,12 +217,7 @@ namespace Drabeto.Exchange
 
             if (!m_opened)
             {
-                m_LastError = "The Inbox is not open.";
-                if (m_traceOn)
-                {
-                    if (!string.IsNullOrEmpty(m_LastError))
-                        Console.WriteLine(m_LastError);
-                }
+                SetLastError("The Inbox is not open.");
                 return 6;
             }
             
@@ -263,12 +253,7 @@ namespace Drabeto.Exchange
 
             if ((!m_opened))
             {
-                m_LastError = "The Inbox is not open.";
-                if (m_traceOn)
-                {
-                    if (!string.IsNullOrEmpty(m_LastError))
-                        Console.WriteLine(m_LastError);
-                }
+                SetLastError("The Inbox is not open.");
                 return false;
             }
 
